@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml.XPath;
 using System.Diagnostics;
-using Common.FileSystemUtilities;
 
 namespace TestsetManagement.Core
 {
@@ -447,6 +446,153 @@ namespace TestsetManagement.Core
 
     }
 
+    /// <summary>
+    /// Sets an environment variable of the running process, so programs started afterwards by an
+    /// Exec instruction inherit it.
+    /// </summary>
+    public class EnvironmentInstruction : ITestsetInstruction
+    {
+        public const string XmlTag = "Environment";
+
+        public string Name
+        {
+            get { return XmlTag; }
+        }
+
+        public string VariableName { get; set; }
+        public string Value { get; set; }
+
+        public void Execute(Dictionary<string, string> keywords)
+        {
+            string expandedName = VariableName;
+            string expandedValue = Value;
+            foreach (KeyValuePair<string, string> pair in keywords)
+            {
+                expandedName = expandedName.Replace(pair.Key, pair.Value);
+                expandedValue = expandedValue.Replace(pair.Key, pair.Value);
+            }
+
+            try
+            {
+                System.Environment.SetEnvironmentVariable(expandedName, expandedValue);
+            }
+            catch (Exception ex)
+            {
+                string message = string.Format("Unable to set environment variable \"{0}\" to \"{1}\"",
+                                                expandedName, expandedValue);
+                TestsetInstructionException e = new TestsetInstructionException(message, ex);
+
+                e.Parameters.Add("Name", Name);
+                e.Parameters.Add("VariableName", VariableName);
+                e.Parameters.Add("Value", Value);
+                e.Parameters.Add("ExpandedName", expandedName);
+                e.Parameters.Add("ExpandedValue", expandedValue);
+
+                throw e;
+            }
+        }
+
+        public static EnvironmentInstruction FromXml(XPathNavigator nav)
+        {
+            EnvironmentInstruction instruction = null;
+            if (nav.LocalName == XmlTag)
+            {
+                instruction = new EnvironmentInstruction();
+
+                string att = nav.GetAttribute("Name", "");
+                if (string.IsNullOrEmpty(att))
+                {
+                    throw new ApplicationException(string.Format("Environment instructions must include Name.\n{0}",
+                                                   nav.OuterXml));
+                }
+                instruction.VariableName = att;
+                instruction.Value = nav.GetAttribute("Value", "");
+            }
+            return instruction;
+        }
+    }
+
+    /// <summary>
+    /// Starts a program without the shell and waits for it to exit. A program that cannot be
+    /// started, or that exits with a code other than 0, fails the instruction.
+    /// </summary>
+    public class ExecInstruction : ITestsetInstruction
+    {
+        public const string XmlTag = "Exec";
+
+        public string Name
+        {
+            get { return XmlTag; }
+        }
+
+        public string Program { get; set; }
+        public string Arguments { get; set; }
+
+        public void Execute(Dictionary<string, string> keywords)
+        {
+            string expandedProgram = Program;
+            string expandedArguments = Arguments;
+            foreach (KeyValuePair<string, string> pair in keywords)
+            {
+                expandedProgram = expandedProgram.Replace(pair.Key, pair.Value);
+                expandedArguments = expandedArguments.Replace(pair.Key, pair.Value);
+            }
+
+            string message = null;
+            Exception inner = null;
+            try
+            {
+                ProcessStartInfo info = new ProcessStartInfo(expandedProgram, expandedArguments);
+                info.UseShellExecute = false;
+                using (Process process = Process.Start(info))
+                {
+                    process.WaitForExit();
+                    if (process.ExitCode != 0)
+                    {
+                        message = string.Format("Program \"{0}\" exited with code {1}.", expandedProgram, process.ExitCode);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                message = string.Format("Unable to start program \"{0}\".", expandedProgram);
+                inner = ex;
+            }
+
+            if (message != null)
+            {
+                TestsetInstructionException e = new TestsetInstructionException(message, inner);
+
+                e.Parameters.Add("Name", Name);
+                e.Parameters.Add("Program", Program);
+                e.Parameters.Add("Arguments", Arguments);
+                e.Parameters.Add("ExpandedProgram", expandedProgram);
+                e.Parameters.Add("ExpandedArguments", expandedArguments);
+
+                throw e;
+            }
+        }
+
+        public static ExecInstruction FromXml(XPathNavigator nav)
+        {
+            ExecInstruction instruction = null;
+            if (nav.LocalName == XmlTag)
+            {
+                instruction = new ExecInstruction();
+
+                string att = nav.GetAttribute("Name", "");
+                if (string.IsNullOrEmpty(att))
+                {
+                    throw new ApplicationException(string.Format("Exec instructions must include Name.\n{0}",
+                                                   nav.OuterXml));
+                }
+                instruction.Program = att;
+                instruction.Arguments = nav.GetAttribute("Arguments", "");
+            }
+            return instruction;
+        }
+    }
+
     public class RegistryInstruction : ITestsetInstruction
     {
         public const string XmlTag = "Registry";
@@ -855,9 +1001,11 @@ namespace TestsetManagement.Core
             }
 
             List<string> names = new List<string>();
-            // Create a regular expression match out of the name by converting star (*) to dot star (.*)
+            // Create a regular expression match out of the name by converting star (*) to dot star (.*),
+            // ignoring letter case as registry names do
             string pattern = String.Format("^{0}$", expandedName.Replace("*", ".*"));
-            System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex(pattern);
+            System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex(pattern,
+                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
             // Compare all value names 
             try
@@ -1233,6 +1381,49 @@ namespace TestsetManagement.Core
             {
                 instruction.Execute(keywords);
             }
+        }
+    }
+
+    /// <summary>
+    /// Always fails with ErrMsg, or with a default message when ErrMsg is empty. Inside a
+    /// Condition's Test it makes that test false.
+    /// </summary>
+    public class FailInstruction : ITestsetInstruction
+    {
+        public const string XmlTag = "Fail";
+
+        public string Name
+        {
+            get { return XmlTag; }
+        }
+
+        public string ErrMsg { get; set; }
+
+        public void Execute(Dictionary<string, string> keywords)
+        {
+            string message = "Fail instruction reached.";
+            if (!string.IsNullOrEmpty(ErrMsg))
+            {
+                message = ErrMsg;
+            }
+
+            TestsetInstructionException e = new TestsetInstructionException(message);
+
+            e.Parameters.Add("Name", Name);
+            e.Parameters.Add("ErrMsg", ErrMsg);
+
+            throw e;
+        }
+
+        public static FailInstruction FromXml(XPathNavigator nav)
+        {
+            FailInstruction instruction = null;
+            if (nav.LocalName == XmlTag)
+            {
+                instruction = new FailInstruction();
+                instruction.ErrMsg = nav.GetAttribute("ErrMsg", "");
+            }
+            return instruction;
         }
     }
 
