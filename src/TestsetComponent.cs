@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml.XPath;
 using System.Diagnostics;
 
@@ -24,7 +25,7 @@ namespace TestsetManagement.Core
         {
             string result = null;
 
-            foreach (CheckIfRunningInstruction ins in _checkIfRunningInstructions)
+            foreach (CheckIfRunningInstruction ins in _checkIfRunningInstructions.OfType<CheckIfRunningInstruction>())
             {
                 if (ins.Name.Equals(CheckIfRunningInstruction.XmlTag))
                 {
@@ -260,21 +261,24 @@ namespace TestsetManagement.Core
             string[] delimiters = { ".exe" };
             foreach (Process theprocess in processList)
             {
-                // ProcessName has no extension, so the name is cut at the first ".exe". For
-                // example "viewer.exe" becomes "viewer", and "viewer.exe.bak" also becomes
-                // "viewer".
-                string[] substringExeName = executableName.Split(delimiters, 2, StringSplitOptions.RemoveEmptyEntries);
-                if (theprocess.ProcessName.Equals(substringExeName[0]))
+                using (theprocess)
                 {
-                    // Reading MainModule of another process can throw, for example across
-                    // 32/64-bit boundaries or without access rights. Such an exception propagates
-                    // out of the check.
-                    string apptocheckDescr = theprocess.MainModule.FileVersionInfo.FileDescription;
-                    if (apptocheckDescr.Equals(Description))
+                    // ProcessName has no extension, so the name is cut at the first ".exe". For
+                    // example "viewer.exe" becomes "viewer", and "viewer.exe.bak" also becomes
+                    // "viewer".
+                    string[] substringExeName = executableName.Split(delimiters, 2, StringSplitOptions.RemoveEmptyEntries);
+                    if (theprocess.ProcessName.Equals(substringExeName[0]))
                     {
-                        TestsetInstructionException inner = new TestsetInstructionException(Description);
-                        TestsetInstructionException e = new TestsetInstructionException("The following application must be closed before continuing:", inner);
-                        throw (e);
+                        // Reading MainModule of another process can throw, for example across
+                        // 32/64-bit boundaries or without access rights. Such an exception propagates
+                        // out of the check.
+                        string apptocheckDescr = theprocess.MainModule.FileVersionInfo.FileDescription;
+                        if (apptocheckDescr.Equals(Description))
+                        {
+                            TestsetInstructionException inner = new TestsetInstructionException(Description);
+                            TestsetInstructionException e = new TestsetInstructionException("The following application must be closed before continuing:", inner);
+                            throw (e);
+                        }
                     }
                 }
             }
@@ -715,6 +719,8 @@ namespace TestsetManagement.Core
             bool set = false;
             // Remembers that a Check action is present, so a missing key counts as a failure.
             bool noKey = false;
+            // Remembers that a Remove action is present, so the key is opened for writing.
+            bool remove = false;
             foreach (RegistryAction action in _actions)
             {
                 if (action.ActionToPerform == RegistryAction.Operation.Set)
@@ -724,6 +730,10 @@ namespace TestsetManagement.Core
                 else if (action.ActionToPerform == RegistryAction.Operation.Check)
                 {
                     noKey = true;
+                }
+                else if (action.ActionToPerform == RegistryAction.Operation.Remove)
+                {
+                    remove = true;
                 }
             }
 
@@ -736,10 +746,11 @@ namespace TestsetManagement.Core
                 else
                 {
                     // OpenSubKey returns null for a missing key instead of throwing. Access
-                    // problems, however, throw and are wrapped below.
+                    // problems, however, throw and are wrapped below. Check actions alone only read.
                     openKey = key.OpenSubKey(expandedKey, 
                         Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree,
-                         System.Security.AccessControl.RegistryRights.FullControl
+                         remove ? System.Security.AccessControl.RegistryRights.FullControl
+                                : System.Security.AccessControl.RegistryRights.ReadKey
                         );
                 }
             }
@@ -902,6 +913,11 @@ namespace TestsetManagement.Core
             }
 
             object result = key.GetValue(expandedName);
+            if (result == null)
+            {
+                throw new TestsetInstructionException(string.Format("Registry value \"{0}\" does not exist in \"{1}\".",
+                                                      expandedName, key.Name));
+            }
 
             bool bCaseInsensitive = false;
             // Boolean.Parse accepts only "true" or "false", in any letter case. Other text throws
@@ -1001,9 +1017,9 @@ namespace TestsetManagement.Core
             }
 
             List<string> names = new List<string>();
-            // Create a regular expression match out of the name by converting star (*) to dot star (.*),
-            // ignoring letter case as registry names do
-            string pattern = String.Format("^{0}$", expandedName.Replace("*", ".*"));
+            // Create a regular expression match out of the escaped name by converting star (*) to dot
+            // star (.*), ignoring letter case as registry names do
+            string pattern = String.Format("^{0}$", System.Text.RegularExpressions.Regex.Escape(expandedName).Replace(@"\*", ".*"));
             System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex(pattern,
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 

@@ -112,7 +112,7 @@ namespace TestsetManagement.Core.Tests
         [Fact]
         public void ExeToCheckIfRunningGivesTheFirstCheckExeRunning()
         {
-            TestsetComponent comp = Component("<CheckIfRunning>" +
+            TestsetComponent comp = Component("<CheckIfRunning><Fail />" +
                 "<CheckExeRunning Name=\"viewer.exe\" Description=\"Viewer\" pluginRoot=\"HKCU\" pluginKey=\"Software\\Viewer\" />" +
                 "<CheckExeRunning Name=\"other.exe\" Description=\"Other\" /></CheckIfRunning>");
             string description = null, pluginRoot = null, pluginKey = null;
@@ -183,6 +183,12 @@ namespace TestsetManagement.Core.Tests
             Assert.False(check("Name=\"Link\" Value=\"http://example.com/a\""));
             Assert.True(check("Name=\"Link\" Value=\"http://example.com/a\" Format=\"uri\""));
             Assert.False(check("Name=\"Link\" Value=\"http://example.com/b\" Format=\"URI\""));
+
+            // A missing value is a failed test, so a Condition goes on to its Else.
+            Component("<Install><Condition><If><Test><Registry Root=\"HKCU\" Key=\"Software\\{APP}\">" +
+                "<Check Name=\"Missing\" Type=\"REG_SZ\" Value=\"v\" /></Registry></Test><WhenTrue /></If>" +
+                "<Else><Environment Name=\"TSM_MISSING\" Value=\"else\" /></Else></Condition></Install>").Install();
+            Assert.Equal("else", Env("TSM_MISSING"));
         }
 
         [Fact]
@@ -192,12 +198,15 @@ namespace TestsetManagement.Core.Tests
             key.SetValue("TmpA", "1");
             key.SetValue("TmpB", "2");
             key.SetValue("Keep", "3");
+            key.SetValue("Path (x86)", "4");
+            key.SetValue("Path x86", "5");
             key.CreateSubKey("TmpKey");
             key.CreateSubKey("KeepKey");
 
-            Component("<Install><Registry Root=\"HKCU\" Key=\"Software\\{APP}\"><Remove Name=\"Tmp*\" /></Registry></Install>").Install();
+            Component("<Install><Registry Root=\"HKCU\" Key=\"Software\\{APP}\"><Remove Name=\"Tmp*\" />" +
+                "<Remove Name=\"Path (x86)\" /></Registry></Install>").Install();
 
-            Assert.Equal(new[] { "Keep" }, key.GetValueNames());
+            Assert.Equal(new[] { "Keep", "Path x86" }, key.GetValueNames().OrderBy(n => n));
             Assert.Equal(new[] { "KeepKey" }, key.GetSubKeyNames(), StringComparer.OrdinalIgnoreCase);
 
             key.CreateSubKey(@"TmpParent\Child");
