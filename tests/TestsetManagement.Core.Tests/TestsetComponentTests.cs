@@ -37,7 +37,6 @@ namespace TestsetManagement.Core.Tests
             return System.Environment.GetEnvironmentVariable(name);
         }
 
-        // Job 1
         [Fact]
         public void FromXmlReadsNameFlagsLabelsAndInstructions()
         {
@@ -80,7 +79,6 @@ namespace TestsetManagement.Core.Tests
             Assert.Contains(xmlInMessage, ex.Message);
         }
 
-        // Job 2
         [Fact]
         public void IsInstalledIsNullWithoutChecksTrueWhenAllPassFalseWhenOneFails()
         {
@@ -89,7 +87,6 @@ namespace TestsetManagement.Core.Tests
             Assert.False(Component("<InstallCheck><Environment Name=\"TSM_CHECK\" Value=\"1\" /><Fail /></InstallCheck>").IsInstalled);
         }
 
-        // Job 3
         [Fact]
         public void InstallRunsInstructionsInDocumentOrder()
         {
@@ -98,7 +95,6 @@ namespace TestsetManagement.Core.Tests
             Assert.Equal("second", Env("TSM_ORDER"));
         }
 
-        // Job 4
         [Fact]
         public void UnInstallRunsTheUninstallInstructions()
         {
@@ -108,7 +104,6 @@ namespace TestsetManagement.Core.Tests
             Assert.Equal("yes", Env("TSM_UNINSTALLED"));
         }
 
-        // Job 5
         [Fact]
         public void ExeToCheckIfRunningGivesTheFirstCheckExeRunning()
         {
@@ -125,14 +120,14 @@ namespace TestsetManagement.Core.Tests
             Assert.Equal("unchanged", description);
         }
 
-        // Job 6: under Mono a running process has no file description, so only the absent case runs here.
+        // Under Mono a running process has no file description, so only the absent case runs here.
         [Fact]
         public void CheckExeRunningPassesWhenNoSuchProcessRuns()
         {
             Assert.True(Component("<InstallCheck><CheckExeRunning Name=\"tsm-no-such-program.exe\" Description=\"None\" /></InstallCheck>").IsInstalled);
         }
 
-        // Job 7: Mono reports the kernel's version, which is never named, and no machine-level
+        // Mono reports the kernel's version, which is never named, and no machine-level
         // PROCESSOR_ARCHITECTURE, which counts as 64-bit.
         [Fact]
         public void CheckOperatingSystemComparesVersionAndPlatform()
@@ -146,7 +141,6 @@ namespace TestsetManagement.Core.Tests
             Assert.Equal("Win10", ex.Parameters["Version"]);
         }
 
-        // Job 8
         [Fact]
         public void RegistrySetsChecksAndRemovesWithKeywordsExpanded()
         {
@@ -225,7 +219,6 @@ namespace TestsetManagement.Core.Tests
             Component("<Install><Registry Root=\"HKCU\" Key=\"Software\\{APP}\\Missing\"><Remove Name=\"*\" /></Registry></Install>").Install();
         }
 
-        // Job 9
         [Theory]
         [InlineData("<Environment Name=\"TSM_A\" />", "<Fail />", "if")]
         [InlineData("<Fail />", "<Environment Name=\"TSM_A\" />", "elseif")]
@@ -248,7 +241,6 @@ namespace TestsetManagement.Core.Tests
             Assert.Equal("not yet", ex.Message);
         }
 
-        // Job 10
         [Fact]
         public void EnvironmentSetsAProcessVariableWithKeywordsExpanded()
         {
@@ -256,7 +248,6 @@ namespace TestsetManagement.Core.Tests
             Assert.Equal("v-" + App, Env("TSM_" + App));
         }
 
-        // Job 11
         [Fact]
         public void ExecWaitsForTheProgramAndFailsOnNonZeroExit()
         {
@@ -276,7 +267,6 @@ namespace TestsetManagement.Core.Tests
             Assert.NotNull(ex.InnerException);
         }
 
-        // Job 12
         [Fact]
         public void FailAlwaysThrowsItsMessage()
         {
