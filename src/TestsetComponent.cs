@@ -226,9 +226,9 @@ namespace TestsetManagement.Core
 
         private void ExecuteInstructions(List<ITestsetInstruction> instructions, Dictionary<string, string> keywords)
         {
-            foreach (ITestsetInstruction x in instructions)
+            foreach (ITestsetInstruction instruction in instructions)
             {
-                x.Execute(keywords);
+                instruction.Execute(keywords);
             }
         }
     }
@@ -718,7 +718,7 @@ namespace TestsetManagement.Core
             // Otherwise the key is only opened.
             bool set = false;
             // Remembers that a Check action is present, so a missing key counts as a failure.
-            bool noKey = false;
+            bool check = false;
             // Remembers that a Remove action is present, so the key is opened for writing.
             bool remove = false;
             foreach (RegistryAction action in _actions)
@@ -729,7 +729,7 @@ namespace TestsetManagement.Core
                 }
                 else if (action.ActionToPerform == RegistryAction.Operation.Check)
                 {
-                    noKey = true;
+                    check = true;
                 }
                 else if (action.ActionToPerform == RegistryAction.Operation.Remove)
                 {
@@ -772,7 +772,7 @@ namespace TestsetManagement.Core
             // only Remove actions silently does nothing when the key is absent.
             if (openKey == null)
             {
-                if (set || noKey)
+                if (set || check)
                 {
                     string eMsg = "Registry key \"{0}\" does not exist.";
                     if(!string.IsNullOrEmpty(ErrMsg))
@@ -1229,41 +1229,41 @@ namespace TestsetManagement.Core
         /// </summary>
         public void Execute(Dictionary<string, string> keywords)
         {
-            ConditionalBlock _ifblock = null;
-            List<ConditionalBlock> _elseifblock = new List<ConditionalBlock>();
-            ConditionalBlock _elseblock = null;
+            ConditionalBlock ifBlock = null;
+            List<ConditionalBlock> elseIfBlocks = new List<ConditionalBlock>();
+            ConditionalBlock elseBlock = null;
 
             foreach (ConditionalBlock block in _conditionalBlocks)
             {
                 if (block.Name == "If")
                 {
-                    _ifblock = block;
+                    ifBlock = block;
                 }
                 else if (block.Name == "ElseIf")
                 {
-                    _elseifblock.Add(block);
+                    elseIfBlocks.Add(block);
                 }
                 else if (block.Name == "Else")
                 {
-                    _elseblock = block;
+                    elseBlock = block;
                 }
             }
 
             bool blockTrue = false;
 
-            if (_ifblock != null)
+            if (ifBlock != null)
             {
                 try
                 {
-                    _ifblock.ExecuteTest(keywords);
+                    ifBlock.ExecuteTest(keywords);
                     blockTrue = true;
                 }
                 catch (TestsetInstructionException ex)
                 {
                     // If we don't have else or elseif blocks, throw the assertion exception
-                    if (_elseifblock == null || _elseifblock.Count == 0)
+                    if (elseIfBlocks == null || elseIfBlocks.Count == 0)
                     {
-                        if (_elseblock == null)
+                        if (elseBlock == null)
                         {
                             throw ex;
                         }
@@ -1273,7 +1273,7 @@ namespace TestsetManagement.Core
 
                 if (blockTrue)
                 {
-                    _ifblock.Execute(keywords);
+                    ifBlock.Execute(keywords);
                     return;
                 }
             }
@@ -1282,7 +1282,7 @@ namespace TestsetManagement.Core
             // ElseIf blocks are tried in document order, and only the first one whose test passes
             // runs. Test instructions run to the first failure, so any side effects before that
             // point remain.
-            foreach (ConditionalBlock block in _elseifblock)
+            foreach (ConditionalBlock block in elseIfBlocks)
             {
                 try
                 {
@@ -1302,9 +1302,9 @@ namespace TestsetManagement.Core
             }
 
             // Reached only when no earlier block ran. Without an Else nothing happens.
-            if (_elseblock != null)
+            if (elseBlock != null)
             {
-                _elseblock.Execute(keywords);
+                elseBlock.Execute(keywords);
             }
         }
     }
