@@ -155,7 +155,7 @@ namespace TestsetManagement.Core
         /// </summary>
         public static TestsetComponent FromXml(XPathNavigator nav, Dictionary<string, string> keywords)
         {
-            TestsetComponent comp = null; ;
+            TestsetComponent comp = null;
 
             if (nav.LocalName == "Component")
             {
@@ -257,7 +257,7 @@ namespace TestsetManagement.Core
         /// </summary>
         void ITestsetInstruction.Execute(Dictionary<string, string> keywords)
         {
-            Process[] processList = System.Diagnostics.Process.GetProcesses();
+            Process[] processList = Process.GetProcesses();
             string[] delimiters = { ".exe" };
             foreach (Process theprocess in processList)
             {
@@ -277,7 +277,7 @@ namespace TestsetManagement.Core
                         {
                             TestsetInstructionException inner = new TestsetInstructionException(Description);
                             TestsetInstructionException e = new TestsetInstructionException("The following application must be closed before continuing:", inner);
-                            throw (e);
+                            throw e;
                         }
                     }
                 }
@@ -621,7 +621,7 @@ namespace TestsetManagement.Core
         public string Key { get; set; }
         public string ErrMsg { get; set; }
 
-        System.Collections.Generic.List<RegistryAction> _actions = new List<RegistryAction>();
+        List<RegistryAction> _actions = new List<RegistryAction>();
 
         public RegistryInstruction()
         {
@@ -677,8 +677,7 @@ namespace TestsetManagement.Core
             }
             // ErrMsg is read after the tag check and is used later as a format string, where {0}
             // becomes the unexpanded Key.
-            string ErrorMessage = nav.GetAttribute("ErrMsg", "");
-            ins.ErrMsg = ErrorMessage;
+            ins.ErrMsg = nav.GetAttribute("ErrMsg", "");
 
 
             return ins;
